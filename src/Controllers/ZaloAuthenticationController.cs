@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.MvcModules;
 using GALREVAN.Identity.Authentication;
 using GALREVAN.Identity.Business;
