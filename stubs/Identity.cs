@@ -148,14 +148,10 @@ namespace GALREVAN.Identity.Authentication
 
         public Task SignInWithClaimsAsync(IdmUser user, AuthenticationProperties authenticationProperties, IEnumerable<Claim> additionalClaims)
         {
-            var claims = new List<Claim>
-            {
-                new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()),
-                new Claim(ClaimTypes.Name, user.UserName)
-            };
-            claims.AddRange(additionalClaims);
-            var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, "Cookies"));
-            return _httpContextAccessor.HttpContext.SignInAsync(principal, authenticationProperties);
+            var identity = new ClaimsIdentity(additionalClaims, "Cookies");
+            identity.AddClaim(new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()));
+            identity.AddClaim(new Claim(ClaimTypes.Name, user.UserName));
+            return _httpContextAccessor.HttpContext.SignInAsync(new ClaimsPrincipal(identity), authenticationProperties);
         }
     }
 }
