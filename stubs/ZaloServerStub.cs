@@ -49,7 +49,7 @@ namespace Zalo.Stub
                 })
                 : Results.Json(new { error = -216, message = "Invalid access token" }));
             zalo.MapGet("/avatar/{id}", () => Results.Content(
-                "<svg xmlns=\"http://www.w3.org/2000/svg\"><circle cx=\"32\" cy=\"32\" r=\"32\" fill=\"#0068ff\"/></svg>", "image/svg+xml"));
+                "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 64 64\"><circle cx=\"32\" cy=\"32\" r=\"32\" fill=\"#0068ff\"/></svg>", "image/svg+xml"));
         }
     }
 }
