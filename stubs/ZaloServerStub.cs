@@ -1,7 +1,8 @@
-// Stand-in for Zalo's OAuth v4 server: permission form, access token for a code and its PKCE verifier, profile.
+// Stand-in for Zalo's OAuth v4 server: permission form, access token for a code and its PKCE verifier, profile, avatar.
 using System;
 using System.Buffers.Text;
 using System.Collections.Concurrent;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
@@ -48,8 +49,9 @@ namespace Zalo.Stub
                     message = "Success"
                 })
                 : Results.Json(new { error = -216, message = "Invalid access token" }));
-            zalo.MapGet("/avatar/{id}", () => Results.Content(
-                "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 64 64\"><circle cx=\"32\" cy=\"32\" r=\"32\" fill=\"#0068ff\"/></svg>", "image/svg+xml"));
+            zalo.MapGet("/avatar/{id}", (string id) => Results.Content("<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 64 64\">"
+                + "<circle cx=\"32\" cy=\"32\" r=\"32\" fill=\"#0068ff\"/><text x=\"32\" y=\"37\" fill=\"#fff\" font-size=\"14\" text-anchor=\"middle\">"
+                + $"{WebUtility.HtmlEncode(id)}</text></svg>", "image/svg+xml"));
         }
     }
 }
