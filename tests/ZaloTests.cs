@@ -53,7 +53,7 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Tests
             Assert.Contains("value=\"Nguyễn Văn A\"", page);
             Assert.Contains("value=\"84901\"", page);
             Assert.Contains("/zalo-stub/avatar/84901\"", page);
-            Assert.Contains("Đăng ký thành công!", await Page(await Register("84901", "nguyenvana", "a@zalo.vn", form)));
+            Assert.Contains("Đăng ký thành công!", await Page(await Register("nguyenvana", "a@zalo.vn", form)));
             var notification = await Page(await SignInWithZalo("84901"));
             Assert.Contains("Đăng nhập thành công!", notification);
             Assert.Contains("href=\"/?login=true\"", notification);
@@ -63,10 +63,10 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Tests
         [Fact]
         public async Task RegisterSendsBadFieldsBackToTheForm()
         {
-            var form = "/zalo-register?name=A&userId=84902";
-            Assert.Contains("Email không được để trống!", await Page(await Register("84902", "tranthib", "", form)));
-            await Register("84902", "tranthib", "b@zalo.vn", form);
-            Assert.Contains("Thông tin đăng ký chưa chính xác!", await Page(await Register("84903", "tranthib", "c@zalo.vn", form)));
+            var form = await SignInWithZalo("84902");
+            Assert.Contains("Email không được để trống!", await Page(await Register("tranthib", "", form)));
+            await Register("tranthib", "b@zalo.vn", form);
+            Assert.Contains("Thông tin đăng ký chưa chính xác!", await Page(await Register("tranthib", "c@zalo.vn", form)));
         }
 
         private async Task<string> SignInWithZalo(string zaloId)
@@ -77,9 +77,9 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Tests
             return (await _client.GetAsync(callback)).Headers.Location.OriginalString;
         }
 
-        private async Task<string> Register(string zaloId, string userName, string email, string returnUrl)
+        private async Task<string> Register(string userName, string email, string returnUrl)
         {
-            var fields = new Dictionary<string, string> { ["ProviderKey"] = zaloId, ["UserName"] = userName, ["Name"] = "A",
+            var fields = new Dictionary<string, string> { ["UserName"] = userName, ["Name"] = "A",
                 ["Email"] = email, ["PhoneNumber"] = "0901234567", ["ReturnUrl"] = returnUrl };
             return (await _client.PostAsync("/zalo-auth", new FormUrlEncodedContent(fields))).Headers.Location.OriginalString;
         }

@@ -8,6 +8,7 @@ using GALREVAN.Identity.Entities.Enums;
 using GALREVAN.Identity.Models.UserModels;
 using GALREVAN.PortalMng.Business.Models;
 using System;
+using System.Linq;
 using GALREVAN.Framework.MvcModules.ViewModels;
 using GALREVAN.Identity.Business;
 using GALREVAN.Identity.Common;
@@ -42,7 +43,7 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Components
             var portalSetting = await GetPortalSetting() as WebPortalSetting;
             var temp = viewModel.AutoMap<ModuleViewModel, UserRegisterViewModel>();
             temp.ErrorMessage = errorMessage;
-            temp.ReturnUrl = $"{portalSetting.ZaloRegisterUrl}{Request.QueryString}";
+            temp.ReturnUrl = $"{portalSetting.ZaloRegisterUrl}{QueryString.Create(Request.Query.Where(q => q.Key != "error"))}";
             temp.UserProfile2 = new UserProfile2();
             temp.UserProfile = new UserProfile();
             temp.UserDetail = new UserDetail() { Gender = 1 };

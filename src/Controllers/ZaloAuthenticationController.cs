@@ -21,6 +21,7 @@ using System.Security.Claims;
 using GALREVAN.Identity.Models.AuthUserRegister;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.WebUtilities;
 using GALREVAN.PortalModules.UserAuth.Zalo.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -104,7 +105,7 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
                         ).ReceiveJson<ZaloAccessTokenResponseModel>()
                 );
             var accessTokenResponseModel = result;
-            if (accessTokenResponseModel == null) { return null; }
+            if (string.IsNullOrEmpty(accessTokenResponseModel?.AccessToken)) { return Unauthorized(); }
             _logger.LogInformation($"ZaloLoginGetAccessToken return value: expiresIn={accessTokenResponseModel.ExpiresIn}");
 
             var userProfileResponseModel = await FlurlRetry.ExecuteAsync(
@@ -113,7 +114,7 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
                         .WithHeader("access_token", accessTokenResponseModel.AccessToken)
                             .SetQueryParam("fields", "id,name,picture")
                             .GetJsonAsync<ZaloUserProfileResponseModel>());
-            if (userProfileResponseModel == null) { return null; }
+            if (userProfileResponseModel == null || userProfileResponseModel.Error != 0) { return Unauthorized(); }
             _logger.LogInformation($"ZaloUserProfile return value: error={userProfileResponseModel.Error}, message={userProfileResponseModel.Message}, userId={userProfileResponseModel.Id}, name={userProfileResponseModel.Name}, picture={userProfileResponseModel.Picture?.Data?.Url}");
 
             #region Kiem tra thong tin user
@@ -126,13 +127,15 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
 
             if (existUser == null)
             {
+                // Register binds the Zalo account proven here, not a posted one
+                TempData["ZaloUserId"] = userProfileResponseModel.Id;
                 string callBackReturnUrl = portalSetting.ZaloRegisterUrl;
                 if (!string.IsNullOrEmpty(callBackReturnUrl))
                 {
                     if (!callBackReturnUrl.EndsWith('?')) { callBackReturnUrl += "?"; }
                     callBackReturnUrl += "name=" + HttpUtility.UrlEncode(userProfileResponseModel.Name);
-                    callBackReturnUrl += "&userId=" + userProfileResponseModel.Id;
-                    callBackReturnUrl += "&avatar=" + userProfileResponseModel.Picture?.Data?.Url;
+                    callBackReturnUrl += "&userId=" + HttpUtility.UrlEncode(userProfileResponseModel.Id);
+                    callBackReturnUrl += "&avatar=" + HttpUtility.UrlEncode(userProfileResponseModel.Picture?.Data?.Url);
                 }
 
                 return LocalRedirect(callBackReturnUrl);
@@ -170,6 +173,11 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
             try
             {
                 var msg = "";
+                viewModel.ProviderKey = TempData.Peek("ZaloUserId") as string;
+                if (string.IsNullOrEmpty(viewModel.ProviderKey))
+                {
+                    msg = "Vui lòng đăng nhập bằng Zalo trước khi đăng ký!";
+                }
                 // Validate du lieu 
                 if (string.IsNullOrEmpty(viewModel.UserName))
                 {
@@ -240,13 +248,13 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
                     }
                 }
 
-                var callBackUrl = viewModel.ReturnUrl + "&error=" + HttpUtility.UrlEncode(msg);
+                var callBackUrl = QueryHelpers.AddQueryString(viewModel.ReturnUrl, "error", msg);
                 return LocalRedirect(callBackUrl);
             }
             catch (Exception ex)
             {
-                _logger.LogError("", ex);
-                var callBackUrl = viewModel.ReturnUrl + "&error=" + HttpUtility.UrlEncode("Có lỗi xảy ra: " + ex.Message);
+                _logger.LogError(ex, "");
+                var callBackUrl = QueryHelpers.AddQueryString(viewModel.ReturnUrl, "error", "Có lỗi xảy ra: " + ex.Message);
                 return LocalRedirect(callBackUrl);
             }
         }
