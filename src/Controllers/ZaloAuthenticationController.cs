@@ -122,8 +122,7 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
             IdmUser existUser = await _userService.FindUserByLoginProviderAndKeyAsync(appId,
                 "Zalo", userProfileResponseModel.Id);
 
-            var portalSetting0 = await _portalSettingService.GetPortalSetting(appId);
-            var portalSetting = portalSetting0 as WebPortalSetting;
+            var portalSetting = await _portalSettingService.GetPortalSetting(appId) as WebPortalSetting;
 
             if (existUser == null)
             {
@@ -167,8 +166,7 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
         public async Task<IActionResult> Register(UserRegisterViewModel viewModel)
         {
             var appId = GetApplicationId();
-            var portalSetting0 = await _portalSettingService.GetPortalSetting(appId);
-            var portalSetting = portalSetting0 as WebPortalSetting;
+            var portalSetting = await _portalSettingService.GetPortalSetting(appId) as WebPortalSetting;
 
             try
             {
