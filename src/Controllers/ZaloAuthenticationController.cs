@@ -89,7 +89,7 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
             string zaloAppId = _configuration["Authentication:ZaloAuth:AppId"];
             _logger.LogInformation($"ZaloLoginCallback call with param: app_id={zaloAppId}, state={state}, code_challenge={code_challenge}");
 
-            var result = await FlurlRetry.ExecuteAsync(async () =>
+            var accessTokenResponseModel = await FlurlRetry.ExecuteAsync(async () =>
                 await (_configuration["Authentication:ZaloAuth:AccessTokenUrl"])
                     .WithHeader("secret_key", _configuration["Authentication:ZaloAuth:SecretKey"])
                         .PostUrlEncodedAsync(
@@ -104,7 +104,6 @@ namespace GALREVAN.PortalModules.UserAuth.Zalo.Controllers
                             }
                         ).ReceiveJson<ZaloAccessTokenResponseModel>()
                 );
-            var accessTokenResponseModel = result;
             if (string.IsNullOrEmpty(accessTokenResponseModel?.AccessToken)) { return Unauthorized(); }
             _logger.LogInformation($"ZaloLoginGetAccessToken return value: expiresIn={accessTokenResponseModel.ExpiresIn}");
 
